@@ -9,7 +9,7 @@ namespace IxmeVia.StandardLogging {
     /// Writes one structured record per pipeline input to each chosen target, and can return the
     /// record with PassThru.
     /// </summary>
-    [Cmdlet(VerbsCommon.Write, "StructuredLog")]
+    [Cmdlet(VerbsCommunications.Write, "StructuredLog")]
     [OutputType(typeof(PSObject))]
     public sealed class WriteStructuredLogCommand : PSCmdlet {
         /// <summary>
