@@ -1,3 +1,4 @@
+using System.Linq;
 using System.Management.Automation;
 using System.Management.Automation.Runspaces;
 
@@ -12,6 +13,16 @@ namespace IxmeVia.StandardLogging.Tests {
             var shell = PowerShell.Create(state);
             shell.AddScript(script);
             return shell;
+        }
+
+        /// <summary>
+        /// Runs a script and returns the id of its only error, or null when it wrote none.
+        /// </summary>
+        public static string Run(string script) {
+            using (var shell = Create(script)) {
+                shell.Invoke();
+                return shell.Streams.Error.SingleOrDefault()?.FullyQualifiedErrorId;
+            }
         }
     }
 }

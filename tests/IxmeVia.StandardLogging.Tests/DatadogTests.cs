@@ -18,7 +18,7 @@ namespace IxmeVia.StandardLogging.Tests {
         public void RecordIsPostedAsJsonArrayWithApiKey() {
             using (var intake = new Intake()) {
                 var before = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
-                Run("'disk failed' | Write-StructuredLog -Severity Critical -Datadog -DatadogApiKey key1 -Tag 'env:test',' ','team:web ' "
+                CmdletHost.Run("'disk failed' | Write-StructuredLog -Severity Critical -Datadog -DatadogApiKey key1 -Tag 'env:test',' ','team:web ' "
                     + "-Service billing -CustomerId 3 -Fields @{ OrderId = 42 } -DatadogUri " + intake.Uri);
 
                 var post = Assert.Single(intake.Posts);
@@ -38,12 +38,12 @@ namespace IxmeVia.StandardLogging.Tests {
         [Fact]
         public void KeyComesFromEnvironmentAndIsRequiredWithHttps() {
             using (var intake = new Intake()) {
-                Run("$env:DD_API_KEY = 'envkey'; 'a' | Write-StructuredLog -Datadog -DatadogUri " + intake.Uri + "; $env:DD_API_KEY = $null");
+                CmdletHost.Run("$env:DD_API_KEY = 'envkey'; 'a' | Write-StructuredLog -Datadog -DatadogUri " + intake.Uri + "; $env:DD_API_KEY = $null");
                 Assert.Equal("envkey", Assert.Single(intake.Posts).ApiKey);
 
-                Assert.StartsWith("DatadogWriteFailed,", Run("'a' | Write-StructuredLog -Datadog -DatadogUri " + intake.Uri));
+                Assert.StartsWith("DatadogWriteFailed,", CmdletHost.Run("'a' | Write-StructuredLog -Datadog -DatadogUri " + intake.Uri));
                 var plainHttp = new UriBuilder(intake.Uri) { Scheme = "http" }.Uri;
-                Assert.StartsWith("DatadogWriteFailed,", Run("'a' | Write-StructuredLog -Datadog -DatadogApiKey key1 -DatadogUri " + plainHttp));
+                Assert.StartsWith("DatadogWriteFailed,", CmdletHost.Run("'a' | Write-StructuredLog -Datadog -DatadogApiKey key1 -DatadogUri " + plainHttp));
                 Assert.Single(intake.Posts);
             }
         }
@@ -51,12 +51,12 @@ namespace IxmeVia.StandardLogging.Tests {
         [Fact]
         public void FailedPostsAreRetriedUntilRetryCountAttempts() {
             using (var intake = new Intake(500)) {
-                Assert.Null(Run("'a' | Write-StructuredLog -Datadog -DatadogApiKey key1 -RetryCount 2 -DatadogUri " + intake.Uri));
+                Assert.Null(CmdletHost.Run("'a' | Write-StructuredLog -Datadog -DatadogApiKey key1 -RetryCount 2 -DatadogUri " + intake.Uri));
                 Assert.Equal(2, intake.Posts.Count);
             }
 
             using (var intake = new Intake(500)) {
-                Assert.StartsWith("DatadogWriteFailed,", Run("'a' | Write-StructuredLog -Datadog -DatadogApiKey key1 -RetryCount 1 -DatadogUri " + intake.Uri));
+                Assert.StartsWith("DatadogWriteFailed,", CmdletHost.Run("'a' | Write-StructuredLog -Datadog -DatadogApiKey key1 -RetryCount 1 -DatadogUri " + intake.Uri));
                 Assert.Single(intake.Posts);
             }
         }
@@ -73,16 +73,6 @@ namespace IxmeVia.StandardLogging.Tests {
                 Assert.True(invocation.AsyncWaitHandle.WaitOne(5000));
                 Assert.Single(intake.Posts);
                 shell.Dispose();
-            }
-        }
-
-        /// <summary>
-        /// Runs a script and returns the id of its only error, or null when it wrote none.
-        /// </summary>
-        private static string Run(string script) {
-            using (var shell = CmdletHost.Create(script)) {
-                shell.Invoke();
-                return shell.Streams.Error.SingleOrDefault()?.FullyQualifiedErrorId;
             }
         }
 

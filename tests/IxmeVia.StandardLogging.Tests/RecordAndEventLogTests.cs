@@ -35,9 +35,7 @@ namespace IxmeVia.StandardLogging.Tests {
         [Fact]
         public void EventLogEntryTakesTypeAndEventIdFromSeverity() {
             var source = "Test " + Guid.NewGuid().ToString("N");
-            using (var shell = CmdletHost.Create("Write-StructuredLog 'disk failed' -Severity Critical -EventLog -EventLogSource '" + source + "'")) {
-                shell.Invoke();
-            }
+            Assert.Null(CmdletHost.Run("Write-StructuredLog 'disk failed' -Severity Critical -EventLog -EventLogSource '" + source + "'"));
 
             var line = ReadApplicationLog().Single(l => l.Contains("\t" + source + "\t"));
             Assert.EndsWith("\t" + source + "\tError\t1002\tdisk failed", line);
@@ -46,9 +44,7 @@ namespace IxmeVia.StandardLogging.Tests {
         [Fact]
         public void EventLogSourceDefaultsToProductName() {
             var message = "default source " + Guid.NewGuid().ToString("N");
-            using (var shell = CmdletHost.Create("Write-StructuredLog '" + message + "' -EventLog")) {
-                shell.Invoke();
-            }
+            Assert.Null(CmdletHost.Run("Write-StructuredLog '" + message + "' -EventLog"));
 
             Assert.Contains(ReadApplicationLog(), l => l.EndsWith("\tIxmeVia Standard Logging\tInformation\t1006\t" + message));
         }

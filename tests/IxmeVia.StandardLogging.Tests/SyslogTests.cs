@@ -14,10 +14,7 @@ namespace IxmeVia.StandardLogging.Tests {
                 var port = ((IPEndPoint)listener.Client.LocalEndPoint).Port;
                 var script = "\"line one`nline two\" | Write-StructuredLog -Severity Error -CustomerId 3 -CustomerName 'ACME ]' -Service billing "
                     + "-Fields ([ordered]@{ 'bad name' = 'x\"y'; customerid = 9; gone = $null }) -AppName app -Syslog -SyslogUri udp://127.0.0.1:" + port;
-                using (var shell = CmdletHost.Create(script)) {
-                    shell.Invoke();
-                    Assert.False(shell.HadErrors);
-                }
+                Assert.Null(CmdletHost.Run(script));
 
                 var remote = new IPEndPoint(IPAddress.Any, 0);
                 var datagram = Encoding.UTF8.GetString(listener.Receive(ref remote));
