@@ -63,7 +63,7 @@ namespace IxmeVia.StandardLogging {
 
         private static string Format(StructuredLogRecord record) {
             // PRI is facility*8 + severity. For user facility 1 with Error (3), this gives 11.
-            int priority = ((UserFacility << 3) + (int)record.Severity);
+            int priority = (UserFacility << 3) + (int)record.Severity;
             // The format string includes the colon in the offset, as RFC 5424 requires, for
             // example "+02:00".
             string timestamp = record.Timestamp.ToString("yyyy-MM-ddTHH:mm:ss.ffffffzzz", CultureInfo.InvariantCulture);
